@@ -1,0 +1,7 @@
+namespace Garretor.Entities;
+
+public abstract class EntityBase
+{
+    public long Id { get; set; }
+    public DateTime CreationTime { get; set; }
+}
