@@ -31,7 +31,7 @@ public interface IFreeSql : IDisposable
 
     SqliteUpdate<T> Update<T>() => new(Connection);
 
-    TableInfo GetTableByEntity(Type type) => new(Connection.GetMapping(type, CreateFlags.ImplicitPK).TableName);
+    TableInfo GetTableByEntity(Type type) => new(Map(type).TableName);
     void SyncStructure(Type type) => Connection.CreateTable(type, CreateFlags.ImplicitPK);
     bool ExistsTable(string name, bool ignoreCase) =>
         Connection.ExecuteScalar<int>("SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = ?" + (ignoreCase ? " COLLATE NOCASE" : ""), name) > 0;
@@ -43,8 +43,10 @@ public interface IFreeSql : IDisposable
         return new TableQuery<T>(Connection);
     }
 
+    private TableMapping.Column Key<T>() => Map(typeof(T)).PK;
+
     // Maps the type with Id as its primary key before any other call maps it without one.
-    private TableMapping.Column Key<T>() => Connection.GetMapping(typeof(T), CreateFlags.ImplicitPK).PK;
+    private TableMapping Map(Type type) => Connection.GetMapping(type, CreateFlags.ImplicitPK);
 }
 
 namespace FreeSql
