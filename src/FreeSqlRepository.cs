@@ -70,7 +70,7 @@ public class FreeSqlRepository : CodeFirstRepositoryBase
 
     public override async Task<int> DeleteAsync<TEntity>(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken)
     {
-        var result = await _client.Delete<TEntity>().Where(predicate).ExecuteAffrowsAsync();
+        var result = await _client.Delete<TEntity>().Where(predicate).ExecuteAffrowsAsync(cancellationToken);
         return result;
     }
 
@@ -115,14 +115,14 @@ public class FreeSqlRepository : CodeFirstRepositoryBase
         // the length of that list. Negative values are rejected by the range check above.
         if (pageIndex == 0)
         {
-            var resultArray = await _client.Select<TEntity>().Where(predicate).ToListAsync();
+            var resultArray = await _client.Select<TEntity>().Where(predicate).ToListAsync(false, cancellationToken);
             return (resultArray, resultArray.Count);
         }
         else
         {
             // Count(out) fills the total of all rows matching the predicate before paging is
             // applied, so the returned total is the full count, not the size of this page.
-            var resultArray = await _client.Select<TEntity>().Where(predicate).Count(out var query).Page(pageIndex, pageSize).ToListAsync();
+            var resultArray = await _client.Select<TEntity>().Where(predicate).Count(out var query).Page(pageIndex, pageSize).ToListAsync(false, cancellationToken);
             return (resultArray, query);
         }
     }
@@ -136,7 +136,7 @@ public class FreeSqlRepository : CodeFirstRepositoryBase
             // A null orderBy leaves the query unsorted; the callback adds sort clauses to the same
             // select object.
             orderBy?.Invoke(new FreeSqlOrderBy<TEntity>(select));
-            var resultArray = await select.ToListAsync();
+            var resultArray = await select.ToListAsync(false, cancellationToken);
             return (resultArray, resultArray.Count);
         }
         else
@@ -145,7 +145,7 @@ public class FreeSqlRepository : CodeFirstRepositoryBase
             orderBy?.Invoke(new FreeSqlOrderBy<TEntity>(select));
             // Ordering is applied before paging so that the page boundaries follow the caller's
             // sort order.
-            var resultArray = await select.Count(out var query).Page(pageIndex, pageSize).ToListAsync();
+            var resultArray = await select.Count(out var query).Page(pageIndex, pageSize).ToListAsync(false, cancellationToken);
             return (resultArray, query);
         }
     }

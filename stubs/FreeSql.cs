@@ -1,6 +1,5 @@
 // Stand-in for the FreeSql ORM, which no registry here serves: the members that the repository calls,
-// working on SQLite through sqlite-net-pcl, with Id as primary key. IFreeSql and ISelect hold the work,
-// their classes the state; CodeFirst, DbFirst and Ado are the client itself.
+// working on SQLite through sqlite-net-pcl, with Id as primary key. The interfaces hold the work.
 using System.Linq.Expressions;
 using FreeSql;
 using SQLite;
