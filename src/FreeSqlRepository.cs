@@ -34,8 +34,7 @@ public class FreeSqlRepository : CodeFirstRepositoryBase
     {
         // The base insert runs first and assigns the id, and the FreeSql insert then writes the
         // entity that the base returned.
-        var result = await base.InsertAsync(entity, cancellationToken);
-        entity = result;
+        entity = await base.InsertAsync(entity, cancellationToken);
         return await this.InsertAsync<TEntity>((EntityBase)entity, cancellationToken);
     }
     public override async Task<IEnumerable<TEntity>> InsertManyAsync<TEntity>(IEnumerable<TEntity> entities, CancellationToken cancellationToken = default)
