@@ -89,15 +89,15 @@ public class FreeSqlRepository : CodeFirstRepositoryBase
     {
         // Select with an id filters on the primary key, so the list holds at most one row; an
         // unknown id gives null.
-        var query = await _client.Select<TEntity>(id).ToListAsync<TEntity>(cancellationToken);
-        return query.FirstOrDefault();
+        var list = await _client.Select<TEntity>(id).ToListAsync<TEntity>(cancellationToken);
+        return list.FirstOrDefault();
     }
 
 
     public override async Task<TEntity> GetAsync<TEntity>(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false, CancellationToken cancellationToken = default(CancellationToken))
     {
-        var query = await _client.Select<TEntity>().Where(predicate).ToListAsync(includeDetails, cancellationToken);
-        return query.FirstOrDefault();
+        var list = await _client.Select<TEntity>().Where(predicate).ToListAsync(includeDetails, cancellationToken);
+        return list.FirstOrDefault();
     }
 
 
@@ -114,15 +114,15 @@ public class FreeSqlRepository : CodeFirstRepositoryBase
         // the length of that list. Negative values are rejected by the range check above.
         if (pageIndex == 0)
         {
-            var resultArray = await _client.Select<TEntity>().Where(predicate).ToListAsync(false, cancellationToken);
-            return (resultArray, resultArray.Count);
+            var list = await _client.Select<TEntity>().Where(predicate).ToListAsync(false, cancellationToken);
+            return (list, list.Count);
         }
         else
         {
             // Count(out) fills the total of all rows matching the predicate before paging is
             // applied, so the returned total is the full count, not the size of this page.
-            var resultArray = await _client.Select<TEntity>().Where(predicate).Count(out var query).Page(pageIndex, pageSize).ToListAsync(false, cancellationToken);
-            return (resultArray, query);
+            var list = await _client.Select<TEntity>().Where(predicate).Count(out var total).Page(pageIndex, pageSize).ToListAsync(false, cancellationToken);
+            return (list, total);
         }
     }
 
@@ -135,8 +135,8 @@ public class FreeSqlRepository : CodeFirstRepositoryBase
             // A null orderBy leaves the query unsorted; the callback adds sort clauses to the same
             // select object.
             orderBy?.Invoke(new FreeSqlOrderBy<TEntity>(select));
-            var resultArray = await select.ToListAsync(false, cancellationToken);
-            return (resultArray, resultArray.Count);
+            var list = await select.ToListAsync(false, cancellationToken);
+            return (list, list.Count);
         }
         else
         {
@@ -144,8 +144,8 @@ public class FreeSqlRepository : CodeFirstRepositoryBase
             orderBy?.Invoke(new FreeSqlOrderBy<TEntity>(select));
             // Ordering is applied before paging so that the page boundaries follow the caller's
             // sort order.
-            var resultArray = await select.Count(out var query).Page(pageIndex, pageSize).ToListAsync(false, cancellationToken);
-            return (resultArray, query);
+            var list = await select.Count(out var total).Page(pageIndex, pageSize).ToListAsync(false, cancellationToken);
+            return (list, total);
         }
     }
     #endregion
